@@ -1,0 +1,8 @@
+namespace StellarCodexLauncher
+{
+    public enum EDownloadType
+    {
+        Game,
+        Patch
+    }
+}
