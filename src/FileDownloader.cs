@@ -37,12 +37,6 @@ namespace StellarCodexLauncher
                 saveFileInfo = null;
             }
 
-            // Check file transfert status
-            if (existLen > 0)
-                saveFileStream = new FileStream(sDestinationPath, FileMode.Append, FileAccess.Write, FileShare.ReadWrite);
-            else
-                saveFileStream = new FileStream(sDestinationPath, FileMode.Create, FileAccess.Write, FileShare.ReadWrite);
-
             httpReq = (HttpWebRequest)HttpWebRequest.Create(url);
 
             // Create POST data and convert it to a byte array.
@@ -74,7 +68,7 @@ namespace StellarCodexLauncher
             
             req = (HttpWebRequest)HttpWebRequest.Create(response);
             req.ContentType = "application/x-www-form-urlencoded";
-            req.AddRange((int)existLen);
+            req.AddRange(existLen);
 
             // If existing file is greater than 0 only resume from where file was left. Otherwise download new file.
             try
@@ -94,13 +88,21 @@ namespace StellarCodexLauncher
                 {
                     // File is complete do not need to download more.
                     isComplete = true;
-                    checkRes.Close();
                 }
+                checkRes.Close();
+                if (!isComplete)
+                    throw;
 
                 checkReq = null;
                 checkRes = null;
                 checkStream = null;
             }
+
+            // Check file transfert status
+            if (existLen > 0)
+                saveFileStream = new FileStream(sDestinationPath, FileMode.Append, FileAccess.Write, FileShare.ReadWrite);
+            else
+                saveFileStream = new FileStream(sDestinationPath, FileMode.Create, FileAccess.Write, FileShare.ReadWrite);
 
             if (isComplete)
             {

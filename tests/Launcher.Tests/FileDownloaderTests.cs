@@ -79,14 +79,40 @@ namespace Launcher.Tests
             List<float> progress = Download();
             Assert.Equal(served, File.ReadAllBytes(Destination));
             Assert.True(progress[0] > 1f / 3);
+
+            long gap = int.MaxValue + 1L;
+            WriteAfterGap(Path.Combine(folder, "game", "data.bin"), gap, served);
+            WriteAfterGap(Destination, gap, served.Take(1000000).ToArray());
+            Download();
+            using (FileStream file = File.OpenRead(Destination))
+            {
+                Assert.Equal(gap + served.Length, file.Length);
+                byte[] tail = new byte[served.Length];
+                file.Seek(gap, SeekOrigin.Begin);
+                file.ReadExactly(tail);
+                Assert.Equal(served, tail);
+            }
+        }
+
+        private static void WriteAfterGap(string path, long gap, byte[] data)
+        {
+            using (FileStream file = new FileStream(path, FileMode.Create))
+            {
+                file.Seek(gap, SeekOrigin.Begin);
+                file.Write(data, 0, data.Length);
+            }
         }
 
         [Fact]
-        public void WholeFileAnswersOneAtOnce()
+        public void WholeFileAnswersOneAtOnceAndLongerFileFails()
         {
             File.WriteAllBytes(Destination, served);
             Assert.Equal(new[] { 1f }, Download());
             Assert.Equal(served, File.ReadAllBytes(Destination));
+
+            File.AppendAllText(Destination, "more");
+            Assert.Throws<WebException>(() => Download());
+            Assert.Equal(served.Length + 4, new FileInfo(Destination).Length);
         }
 
         [Fact]
