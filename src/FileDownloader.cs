@@ -32,9 +32,7 @@ namespace StellarCodexLauncher
 
             if (System.IO.File.Exists(sDestinationPath))
             {
-                System.IO.FileInfo saveFileInfo = new System.IO.FileInfo(sDestinationPath);
-                existLen = saveFileInfo.Length;
-                saveFileInfo = null;
+                existLen = new System.IO.FileInfo(sDestinationPath).Length;
             }
 
             httpReq = (HttpWebRequest)HttpWebRequest.Create(url);
@@ -79,11 +77,9 @@ namespace StellarCodexLauncher
             catch
             {
                 HttpWebResponse checkRes = null;
-                Stream checkStream = null;
 
                 HttpWebRequest checkReq = (HttpWebRequest)HttpWebRequest.Create(response);
                 checkRes = (HttpWebResponse)checkReq.GetResponse();
-                checkStream = checkRes.GetResponseStream();
                 if (existLen == checkRes.ContentLength)
                 {
                     // File is complete do not need to download more.
@@ -95,7 +91,6 @@ namespace StellarCodexLauncher
 
                 checkReq = null;
                 checkRes = null;
-                checkStream = null;
             }
 
             // Check file transfert status
