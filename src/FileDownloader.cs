@@ -127,7 +127,7 @@ namespace StellarCodexLauncher
 
                     try
                     {
-                        percentage = (float)totalRead / (float)(existLen + totalToRead);
+                        percentage = (float)totalRead / (existLen + totalToRead);
                     }
                     catch (NotSupportedException e)
                     {
